@@ -103,6 +103,7 @@ internal static class JalbetorSiteEditorLauncher
                 return true;
             }
         }
+        catch (WebException) { return false; }
         catch (InvalidOperationException) { throw; }
         catch { return false; }
     }
