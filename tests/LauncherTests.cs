@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
-public class LauncherTests
+public class LauncherTests : IDisposable
 {
     const string Url = "http://127.0.0.1:5180";
     const string Bundled = "install/runtime/node/node.exe";
@@ -22,6 +22,8 @@ public class LauncherTests
 
     public LauncherTests() =>
         Sh($"mkdir -p install home path/http: && cp {Built}JalbetorSiteEditorLauncher.exe {Stubs}/server.js install && ln -s {Stubs}/browser path/http:/127.0.0.1:5180").WaitForExit();
+
+    public void Dispose() => Directory.Delete(root, true);
 
     [Fact]
     public void Start_runs_the_server_and_opens_its_page()
