@@ -18,13 +18,13 @@ internal static class JalbetorSiteEditorLauncher
             if (!Ready(url))
             {
                 var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                var runtime = Path.Combine(userProfile, ".cache", "codex-runtimes", "codex-primary-runtime", "dependencies", "node", "bin", "node.exe");
+                var cached = Path.Combine(userProfile, ".cache", "codex-runtimes", "codex-primary-runtime", "dependencies", "node", "bin", "node.exe");
                 var local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "nodejs", "node.exe");
                 var bundled = Path.Combine(installDir, "runtime", "node", "node.exe");
                 // The bundled runtime is tried first, then the cached runtime, then the per-user
                 // install. The last path is used even if it is missing, so the check below reports
                 // that case.
-                var node = File.Exists(bundled) ? bundled : File.Exists(runtime) ? runtime : local;
+                var node = File.Exists(bundled) ? bundled : File.Exists(cached) ? cached : local;
                 if (!File.Exists(node))
                     throw new FileNotFoundException("Node.js was not found on this PC.");
 
@@ -62,9 +62,9 @@ internal static class JalbetorSiteEditorLauncher
                 if (!started) throw new Exception("The editor did not start. Check the site folders and try again.");
             }
 
-            var window = new ProcessStartInfo(url);
-            window.UseShellExecute = true;
-            Process.Start(window);
+            var browser = new ProcessStartInfo(url);
+            browser.UseShellExecute = true;
+            Process.Start(browser);
         }
         catch (Exception exception)
         {
