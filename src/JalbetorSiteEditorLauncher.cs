@@ -80,7 +80,7 @@ internal static class JalbetorSiteEditorLauncher
     {
         try
         {
-            var request = (HttpWebRequest)WebRequest.Create(url + "/api/health");
+            var request = WebRequest.Create(url + "/api/health");
             request.Timeout = 800;
             using (var response = (HttpWebResponse)request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream()))
